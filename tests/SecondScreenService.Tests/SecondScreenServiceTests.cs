@@ -79,7 +79,7 @@ namespace SecondScreenTests
 
         [Theory]
         [InlineData(null, false)]
-        [InlineData("0x3", true)]
+        [InlineData("0x2", true)]
         [InlineData("0x1", false)]
         public void IsVideoPlayingWhenDisplayIsRequired(string executionState, bool expected)
         {
