@@ -60,11 +60,11 @@ namespace Quavilor.SecondScreenService
             string userProfilesFolder = Marshal.PtrToStringUni(pathPtr);
             Marshal.FreeCoTaskMem(pathPtr);
 
-            var loggedInUserPath = GetLoggedOnUserName();
-            if (string.IsNullOrEmpty(loggedInUserPath))
+            var loggedOnUserName = GetLoggedOnUserName();
+            if (string.IsNullOrEmpty(loggedOnUserName))
                 return null;
 
-            return Path.Combine(userProfilesFolder, loggedInUserPath);
+            return Path.Combine(userProfilesFolder, loggedOnUserName);
         }
 
         private static string GetLoggedOnUserName()
