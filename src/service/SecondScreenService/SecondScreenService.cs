@@ -121,10 +121,10 @@ namespace SecondScreenService
         {
             try
             {
-                var query = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
-                var collection = query.Get().Cast<ManagementBaseObject>().First();
+                var searcher = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
+                var computerSystem = searcher.Get().Cast<ManagementBaseObject>().First();
 
-                if (!string.IsNullOrEmpty((string)collection["UserName"]))
+                if (!string.IsNullOrEmpty((string)computerSystem["UserName"]))
                     return true;
             }
             catch (Exception e)
