@@ -10,7 +10,6 @@ using Quavilor.SecondScreen.UserProcess;
 using Quavilor.SecondScreen.Wcf;
 using Quavilor.SecondScreenService;
 using Quavilor.SecondScreenService.Wcf;
-using Log = Quavilor.SecondScreen.Diagnostics.Log;
 
 namespace SecondScreenService
 {
